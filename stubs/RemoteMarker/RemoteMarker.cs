@@ -43,17 +43,23 @@ namespace RemoteMarkerStandIn
                 using (TcpClient client = listener.AcceptTcpClient())
                 {
                     NetworkStream stream = client.GetStream();
-                    var message = new List<byte>();
-                    int b;
-                    while ((b = stream.ReadByte()) >= 0)                  // read one message up to the <CR>
-                    {
-                        message.Add((byte)b);
-                        if (b == 13) break;
-                    }
-                    byte[] reply = Answer(message.ToArray());
+                    byte[] reply = Answer(ReadMessage(stream));
                     stream.Write(reply, 0, reply.Length);
                 }
             }
+        }
+
+        // Reads one message up to the <CR>
+        public static byte[] ReadMessage(NetworkStream stream)
+        {
+            var message = new List<byte>();
+            int b;
+            while ((b = stream.ReadByte()) >= 0)
+            {
+                message.Add((byte)b);
+                if (b == 13) break;
+            }
+            return message.ToArray();
         }
 
         // Decodes STX + type + EOH + <msg> + ETX + checksum + CR, and frames an ACK with the reply text,

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -111,16 +110,10 @@ namespace SampleExtendedProtocol.Tests
                 using (TcpClient client = listener.AcceptTcpClient())
                 {
                     NetworkStream stream = client.GetStream();
-                    var message = new List<byte>();
-                    int b;
-                    while ((b = stream.ReadByte()) >= 0)
-                    {
-                        message.Add((byte)b);
-                        if (b == 13) break;
-                    }
+                    byte[] message = RemoteMarker.ReadMessage(stream);
                     stream.Write(reply, 0, reply.Length);
                     listener.Stop();
-                    return message.ToArray();
+                    return message;
                 }
             });
         }
