@@ -98,6 +98,16 @@ namespace SampleExtendedProtocol.Tests
             Assert.StartsWith("System.FormatException", Press("COMTestButton", "127.0.0.1.x", closed_port)[0]);
         }
 
+        [Fact]
+        public void APortOrOnTimeThatIsNotANumberShowsAnErrorStatus()
+        {
+            int port = StartMarker();
+
+            Assert.Equal(new[] { "Invalid port number.", "" }, Press("COMTestButton", "127.0.0.1", port, "RemotePortNumberTextBox", ""));
+            Assert.Equal(new[] { "Invalid port number.", "" }, Press("SendMessagesButton", "127.0.0.1", port, "RemotePortNumberTextBox", "70000"));
+            Assert.Equal(new[] { "Invalid on time.", "" }, Press("SendOnTimeButton", "127.0.0.1", port, "OnTimeTextBox", "-1"));
+        }
+
         // A bare loopback listener on a free port that takes one message up to the CR, answers it with
         // the reply given, and hands back the bytes it was sent
         static Task<byte[]> AnswerOnce(byte[] reply, out int port)

@@ -61,9 +61,17 @@ namespace SampleExtendedProtocolApplication
             // check for COM loop back test
             string reply_text = "";
 
+            // check the port number
+            ushort remote_port;
+            if (!ushort.TryParse(RemotePortNumberTextBox.Text, out remote_port))
+            {
+                StatusMessageTextBox.Text = "Invalid port number.";
+                return;
+            }
+
             // try sending a message
             string result = ExtendedProtocolSynchronousClientSocket.SendMessage(
-                RemoteIPAddressTextBox.Text, System.Convert.ToUInt16(RemotePortNumberTextBox.Text), 86, "", out reply_text);
+                RemoteIPAddressTextBox.Text, remote_port, 86, "", out reply_text);
 
             // show the result
             StatusMessageTextBox.Text = result;
@@ -79,14 +87,27 @@ namespace SampleExtendedProtocolApplication
             ReplyMessageTextBox.Refresh();
 
             // generate text to send
-            ushort on_time = System.Convert.ToUInt16(OnTimeTextBox.Text);
+            ushort on_time;
+            if (!ushort.TryParse(OnTimeTextBox.Text, out on_time))
+            {
+                StatusMessageTextBox.Text = "Invalid on time.";
+                return;
+            }
             string on_time_text = on_time.ToString();
             string message_text = "MKR\tO1=" + on_time_text;
+
+            // check the port number
+            ushort remote_port;
+            if (!ushort.TryParse(RemotePortNumberTextBox.Text, out remote_port))
+            {
+                StatusMessageTextBox.Text = "Invalid port number.";
+                return;
+            }
 
             // try sending a message
             string reply_text = "";
             string result = ExtendedProtocolSynchronousClientSocket.SendMessage(
-                RemoteIPAddressTextBox.Text, System.Convert.ToUInt16(RemotePortNumberTextBox.Text), 80, message_text, out reply_text);
+                RemoteIPAddressTextBox.Text, remote_port, 80, message_text, out reply_text);
 
             // show the result
             StatusMessageTextBox.Text = result;
@@ -108,10 +129,18 @@ namespace SampleExtendedProtocolApplication
                                   MessageTextBox3.Text + "\t" +
                                   MessageTextBox4.Text;
 
+            // check the port number
+            ushort remote_port;
+            if (!ushort.TryParse(RemotePortNumberTextBox.Text, out remote_port))
+            {
+                StatusMessageTextBox.Text = "Invalid port number.";
+                return;
+            }
+
             // try sending a message
             string reply_text = "";
             string result = ExtendedProtocolSynchronousClientSocket.SendMessage(
-                RemoteIPAddressTextBox.Text, System.Convert.ToUInt16(RemotePortNumberTextBox.Text), 48, message_text, out reply_text);
+                RemoteIPAddressTextBox.Text, remote_port, 48, message_text, out reply_text);
 
             // show the result
             StatusMessageTextBox.Text = result;
