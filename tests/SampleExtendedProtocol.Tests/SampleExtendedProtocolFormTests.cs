@@ -141,7 +141,7 @@ namespace SampleExtendedProtocol.Tests
         }
 
         [Fact]
-        public async Task AMessageIsFramedWithItsChecksum()
+        public void AMessageIsFramedWithItsChecksum()
         {
             int port;
             Task<byte[]> sent = AnswerOnce(new byte[] { 1, 80, 6, 2, 3, 48, 56, 48, 13 }, out port);
@@ -151,7 +151,8 @@ namespace SampleExtendedProtocol.Tests
             // 80 + the bytes of "MKR\tO1=6" = 566, which is 54 mod 256
             byte[] expected = new byte[] { 1, 80, 2 }.Concat(Encoding.ASCII.GetBytes("MKR\tO1=6"))
                                                     .Concat(new byte[] { 3, 48, 53, 52, 13 }).ToArray();
-            Assert.Equal(expected, await sent);
+            // waited for, not awaited: an await would resume on the form's synchronization context, which no loop runs
+            Assert.Equal(expected, sent.Result);
         }
     }
 }
