@@ -473,9 +473,9 @@ namespace SampleExtendedProtocolApplication
                     // Build the complete message packet into a list
                     byte[] msg_chars = Encoding.ASCII.GetBytes(msg_text); // the message body
                     var msg_list = new List<byte>();                      // use a List as this makes it easier to add and count
-                    msg_list.Add((byte)(1));                              // add the STX
+                    msg_list.Add(1);                                      // add the STX
                     msg_list.Add(msg_type);                               // add the message type
-                    msg_list.Add((byte)(2));                              // add the end of header character
+                    msg_list.Add(2);                                      // add the end of header character
                     for (int i = 0; i < msg_chars.Length; i++)            // add the message body
                     {
                         msg_list.Add(msg_chars[i]);
@@ -485,14 +485,14 @@ namespace SampleExtendedProtocolApplication
                     {
                         checksum += msg_list[i];
                     }
-                    msg_list.Add((byte)(3));                              // add the ETX
+                    msg_list.Add(3);                                      // add the ETX
                     msg_list.Add((byte)(checksum / 100 + 48));  // add the checksum
                     checksum %= 100;
                     msg_list.Add((byte)(checksum / 10 + 48));
                     checksum %= 10;
                     msg_list.Add((byte)(checksum + 48));
 
-                    msg_list.Add((byte)(13));                             // add the <CR>
+                    msg_list.Add(13);                                     // add the <CR>
 
                     // Send the data
                     sender.Connect(remoteEP);
